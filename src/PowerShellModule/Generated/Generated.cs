@@ -46,4 +46,190 @@ namespace DalroTo.Licensing.PowerShellModule.Generated
 		System.Threading.Tasks.Task<SwaggerResponse> ReportsGetAsync(System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken));
 
 	}
+
+	[System.CodeDom.Compiler.GeneratedCode("NSwag", "13.19.0.0 (NJsonSchema v10.9.0.0 (Newtonsoft.Json v12.0.0.0))")]
+	public partial class GetSubscriptionKeyClient : IGetSubscriptionKeyClient
+	{
+		private string _baseUrl = "";
+		private System.Net.Http.HttpClient _httpClient;
+
+		public GetSubscriptionKeyClient(string baseUrl, System.Net.Http.HttpClient httpClient)
+		{
+			BaseUrl = baseUrl;
+			_httpClient = httpClient;
+		}
+
+		public string BaseUrl
+		{
+			get { return _baseUrl; }
+			set { _baseUrl = value; }
+		}
+
+		/// <exception cref="ApiException">A server side error occurred.</exception>
+		public virtual SwaggerResponse<LicenseDto> Subscriptions(string licenseKey, string activationKey, string registrationKey)
+		{
+			return System.Threading.Tasks.Task.Run(async () => await SubscriptionsAsync(licenseKey, activationKey, registrationKey, System.Threading.CancellationToken.None)).GetAwaiter().GetResult();
+		}
+
+		/// <param name="cancellationToken">A cancellation token that can be used by other objects or threads to receive notice of cancellation.</param>
+		/// <exception cref="ApiException">A server side error occurred.</exception>
+		public virtual async System.Threading.Tasks.Task<SwaggerResponse<LicenseDto>> SubscriptionsAsync(string licenseKey, string activationKey, string registrationKey, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			var urlBuilder_ = new System.Text.StringBuilder();
+			urlBuilder_.Append(BaseUrl != null ? BaseUrl.TrimEnd('/') : "").Append("/subscriptions?");
+			if (licenseKey != null)
+			{
+				urlBuilder_.Append(System.Uri.EscapeDataString("licenseKey") + "=").Append(System.Uri.EscapeDataString(licenseKey)).Append("&");
+			}
+			if (activationKey != null)
+			{
+				urlBuilder_.Append(System.Uri.EscapeDataString("activationKey") + "=").Append(System.Uri.EscapeDataString(activationKey)).Append("&");
+			}
+			if (registrationKey != null)
+			{
+				urlBuilder_.Append(System.Uri.EscapeDataString("registrationKey") + "=").Append(System.Uri.EscapeDataString(registrationKey)).Append("&");
+			}
+			urlBuilder_.Length--;
+
+			var client_ = _httpClient;
+			using (var request_ = new System.Net.Http.HttpRequestMessage())
+			{
+				request_.Method = new System.Net.Http.HttpMethod("GET");
+				request_.Headers.Accept.Add(System.Net.Http.Headers.MediaTypeWithQualityHeaderValue.Parse("application/json"));
+				request_.RequestUri = new System.Uri(urlBuilder_.ToString(), System.UriKind.RelativeOrAbsolute);
+
+				using (var response_ = await client_.SendAsync(request_, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
+				{
+					var status_ = (int)response_.StatusCode;
+					if (status_ == 200)
+					{
+						var objectResponse_ = await ReadObjectResponseAsync<LicenseDto>(response_, cancellationToken).ConfigureAwait(false);
+						if (objectResponse_.Object == null)
+						{
+							throw new ApiException("Response was null which was not expected.", status_, objectResponse_.Text, null);
+						}
+						return new SwaggerResponse<LicenseDto>(status_, objectResponse_.Object);
+					}
+					else
+					{
+						var objectResponse_ = await ReadObjectResponseAsync<ProblemDetails>(response_, cancellationToken).ConfigureAwait(false);
+						if (objectResponse_.Object == null)
+						{
+							throw new ApiException("Response was null which was not expected.", status_, objectResponse_.Text, null);
+						}
+						throw new ApiException<ProblemDetails>("Error", status_, objectResponse_.Text, objectResponse_.Object, null);
+					}
+				}
+			}
+		}
+
+		protected struct ObjectResponseResult<T>
+		{
+			public ObjectResponseResult(T responseObject, string responseText)
+			{
+				this.Object = responseObject;
+				this.Text = responseText;
+			}
+
+			public T Object { get; }
+
+			public string Text { get; }
+		}
+
+		/// <summary>
+		/// Keeps the response body as text (ApiException.Response) besides the object read from it.
+		/// </summary>
+		public bool ReadResponseAsString { get; set; }
+
+		protected virtual async System.Threading.Tasks.Task<ObjectResponseResult<T>> ReadObjectResponseAsync<T>(System.Net.Http.HttpResponseMessage response, System.Threading.CancellationToken cancellationToken)
+		{
+			if (response == null || response.Content == null)
+			{
+				return new ObjectResponseResult<T>(default(T), string.Empty);
+			}
+
+			var responseText = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+			try
+			{
+				var typedBody = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(responseText);
+				return new ObjectResponseResult<T>(typedBody, ReadResponseAsString ? responseText : string.Empty);
+			}
+			catch (Newtonsoft.Json.JsonException exception)
+			{
+				var message = "Could not deserialize the response body string as " + typeof(T).FullName + ".";
+				throw new ApiException(message, (int)response.StatusCode, responseText, exception);
+			}
+		}
+	}
+
+	[System.CodeDom.Compiler.GeneratedCode("NSwag", "13.19.0.0 (NJsonSchema v10.9.0.0 (Newtonsoft.Json v12.0.0.0))")]
+	public partial class LicenseDto
+	{
+		[Newtonsoft.Json.JsonProperty("subscriptionKey", Required = Newtonsoft.Json.Required.Default, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+		public string SubscriptionKey { get; set; }
+
+	}
+
+	[System.CodeDom.Compiler.GeneratedCode("NSwag", "13.19.0.0 (NJsonSchema v10.9.0.0 (Newtonsoft.Json v12.0.0.0))")]
+	public partial class ProblemDetails
+	{
+		[Newtonsoft.Json.JsonProperty("detail", Required = Newtonsoft.Json.Required.Default, NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+		public string Detail { get; set; }
+
+	}
+
+	[System.CodeDom.Compiler.GeneratedCode("NSwag", "13.19.0.0 (NJsonSchema v10.9.0.0 (Newtonsoft.Json v12.0.0.0))")]
+	public partial class SwaggerResponse
+	{
+		public int StatusCode { get; private set; }
+
+		public SwaggerResponse(int statusCode)
+		{
+			StatusCode = statusCode;
+		}
+	}
+
+	[System.CodeDom.Compiler.GeneratedCode("NSwag", "13.19.0.0 (NJsonSchema v10.9.0.0 (Newtonsoft.Json v12.0.0.0))")]
+	public partial class SwaggerResponse<TResult> : SwaggerResponse
+	{
+		public TResult Result { get; private set; }
+
+		public SwaggerResponse(int statusCode, TResult result)
+			: base(statusCode)
+		{
+			Result = result;
+		}
+	}
+
+	[System.CodeDom.Compiler.GeneratedCode("NSwag", "13.19.0.0 (NJsonSchema v10.9.0.0 (Newtonsoft.Json v12.0.0.0))")]
+	public partial class ApiException : System.Exception
+	{
+		public int StatusCode { get; private set; }
+
+		public string Response { get; private set; }
+
+		public ApiException(string message, int statusCode, string response, System.Exception innerException)
+			: base(message + "\n\nStatus: " + statusCode + "\nResponse: \n" + ((response == null) ? "(null)" : response.Substring(0, response.Length >= 512 ? 512 : response.Length)), innerException)
+		{
+			StatusCode = statusCode;
+			Response = response;
+		}
+
+		public override string ToString()
+		{
+			return string.Format("HTTP Response: \n\n{0}\n\n{1}", Response, base.ToString());
+		}
+	}
+
+	[System.CodeDom.Compiler.GeneratedCode("NSwag", "13.19.0.0 (NJsonSchema v10.9.0.0 (Newtonsoft.Json v12.0.0.0))")]
+	public partial class ApiException<TResult> : ApiException
+	{
+		public TResult Result { get; private set; }
+
+		public ApiException(string message, int statusCode, string response, TResult result, System.Exception innerException)
+			: base(message, statusCode, response, innerException)
+		{
+			Result = result;
+		}
+	}
 }

@@ -18,10 +18,13 @@ namespace DalroTo.Licensing.PowerShellModule.Cmdlet.Base
 	/// <summary>
 	/// Base class for all cmdlets with extended functions
 	/// </summary>
-	public abstract class CmdletBase : System.Management.Automation.Cmdlet, IModuleAssemblyInitializer
+	public abstract class CmdletBase : System.Management.Automation.Cmdlet, IModuleAssemblyInitializer, IModuleAssemblyCleanup
 	{
 		private CancellationTokenSource TokenSource { get; set; }
 		protected CmdletSettings Settings;
+		// Set when the settings file failed to load; reported in BeginProcessing, once the cmdlet
+		// has a command runtime to write the warning to.
+		private Exception settingsException;
 
 		/// <summary>
 		/// Initializing settings values
@@ -171,6 +174,8 @@ namespace DalroTo.Licensing.PowerShellModule.Cmdlet.Base
 		{
 			base.BeginProcessing();
 			TokenSource = new CancellationTokenSource();
+			if (settingsException != null)
+				WriteWarningToConsole("Failed to load settings.", settingsException);
 			BeginProcessingExtension();
 		}
 
@@ -253,7 +258,7 @@ namespace DalroTo.Licensing.PowerShellModule.Cmdlet.Base
 			}
 			catch (Exception exception)
 			{
-				WriteWarningToConsole("Failed to load settings.", exception);
+				settingsException = exception;
 				Settings = new CmdletSettings();
 			}
 		}

@@ -34,7 +34,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 if (helper == null)
                 {
                     Log.Error(Resource.WarnNoWmiHelper);
-                    WriteWarningMessage(Resource.WarnNoWmiHelper);
+                    WriteWarningToConsole(Resource.WarnNoWmiHelper);
                     return;
                 }
 
@@ -44,7 +44,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 if (!licenses.Any())
                 {
                     Log.Error(Resource.WarnNoLicenseKeysFound);
-                    WriteInformationMessage(Resource.WarnNoLicenseKeysFound);
+                    WriteInformationToConsole(Resource.WarnNoLicenseKeysFound);
                     return;
                 }
 
@@ -77,16 +77,17 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                         // moves on to the next licence.
                         try
                         {
-                            SubscriptionsClient client = new SubscriptionsClient(settings.ServerUri.AbsoluteUri, httpClient);
-                            response = client.Subscriptions(license.LicenseKey, license.ActivationKey, license.RegistrationKey);
-                            Log.Information("Response Status: " + client.Status.ToString());
-                            statuscode = client.Status.ToString();
+                            GetSubscriptionKeyClient client = new GetSubscriptionKeyClient(Settings.ServerUri.AbsoluteUri, httpClient) { ReadResponseAsString = true };
+                            SwaggerResponse<LicenseDto> swaggerResponse = client.Subscriptions(license.LicenseKey, license.ActivationKey, license.RegistrationKey);
+                            response = swaggerResponse.Result;
+                            Log.Information("Response Status: " + swaggerResponse.StatusCode.ToString());
+                            statuscode = swaggerResponse.StatusCode.ToString();
                         }
                         catch (ApiException ex)
                         {
                             Log.Warning("Response Status: " + statuscode);
                             Log.Warning(ex.Response);
-                            WriteWarningMessage(ex);
+                            WriteWarningToConsole(GetProblemDetails(ex));
                             continue;
                         }
 
@@ -113,13 +114,13 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 }
                 var result = string.Format(Resource.ResultUpdateSubscriptionKeys, counter);
                 
-                WriteInformationMessage(result);
+                WriteInformationToConsole(result);
 
                 Log.Information("End Powershell Command");
             }
             catch (ApiException ex)
             {
-                WriteWarningMessage(ex);
+                WriteWarningToConsole(GetProblemDetails(ex));
             }
         }
 
@@ -130,9 +131,9 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
         private static List<TpLicenses> GetLicenses(WMIHelper helper)
         {
             List<TpLicenses> licenses = new List<TpLicenses>();
-            // The query is run up to wmiRepeatitions times; after a COMException it waits
+            // The query is run up to wmiRepetitions times; after a COMException it waits
             // wmiWaiting before the next attempt.
-            for (int currWmiRepeatition = 1; currWmiRepeatition <= CmdletSettings.wmiRepeatitions; currWmiRepeatition++)
+            for (int currWmiRepeatition = 1; currWmiRepeatition <= CmdletSettings.wmiRepetitions; currWmiRepeatition++)
             {
                 try
                 {
@@ -148,7 +149,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {
-                    if (currWmiRepeatition > CmdletSettings.wmiRepeatitions)
+                    if (currWmiRepeatition > CmdletSettings.wmiRepetitions)
                     {
                         throw;
                     }
@@ -168,7 +169,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
         {
             List<TpLicenses> licenses = new List<TpLicenses>();
 
-            for (int currWmiRepeatition = 1; currWmiRepeatition <= CmdletSettings.wmiRepeatitions; currWmiRepeatition++)
+            for (int currWmiRepeatition = 1; currWmiRepeatition <= CmdletSettings.wmiRepetitions; currWmiRepeatition++)
             {
                 try
                 {
@@ -184,7 +185,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {
-                    if (currWmiRepeatition > CmdletSettings.wmiRepeatitions)
+                    if (currWmiRepeatition > CmdletSettings.wmiRepetitions)
                     {
                         throw;
                     }
@@ -222,7 +223,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
             catch (Exception)
             {
                 string key = string.Format(Resource.ErrorFailedAddSubscriptionKey, subscription.LicenseKey);
-                WriteWarningMessage(key);
+                WriteWarningToConsole(key);
             }
         }
     }
