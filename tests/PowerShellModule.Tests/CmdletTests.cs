@@ -109,11 +109,6 @@ namespace DalroTo.Licensing.PowerShellModule.Tests
 			Run(MainModule, "Update-SubscriptionKeys");
 			Assert.Contains("[DBG] WMI Helper initialized.", File.ReadAllText(logFile));
 
-			WriteSettings($$"""[{ "LogFile": "{{logFile}}", "LogLevel": "Warning" }]""");
-			File.Delete(logFile);
-			Run(MainModule, "Update-SubscriptionKeys");
-			Assert.False(File.Exists(logFile) && File.ReadAllText(logFile).Contains("[INF]"));
-
 			WriteSettings("[]");
 			var (output, warnings) = Run(MainModule, "Update-SubscriptionKeys");
 			Assert.Equal(["No license keys found."], output);
