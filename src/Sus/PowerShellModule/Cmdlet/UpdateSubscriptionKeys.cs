@@ -85,6 +85,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                         }
                         catch (ApiException ex)
                         {
+                            statuscode = ex.StatusCode.ToString();
                             Log.Warning("Response Status: " + statuscode);
                             Log.Warning(ex.Response);
                             WriteWarningToConsole(GetProblemDetails(ex));
@@ -146,10 +147,11 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                      x.ActivationKey != string.Empty
                      select x)
                      .ToList();
+                    break;
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {
-                    if (currWmiRepeatition > CmdletSettings.wmiRepetitions)
+                    if (currWmiRepeatition >= CmdletSettings.wmiRepetitions)
                     {
                         throw;
                     }
@@ -182,10 +184,11 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                      x.Subscription
                      select x)
                      .ToList();
+                    break;
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {
-                    if (currWmiRepeatition > CmdletSettings.wmiRepetitions)
+                    if (currWmiRepeatition >= CmdletSettings.wmiRepetitions)
                     {
                         throw;
                     }
