@@ -52,9 +52,9 @@ namespace DalroTo.Licensing.PowerShellModule.Cmdlet
 				{
 					// SOL-718 : using our own certificate validator, do not use the default one which fails with certificates containing 'Basic Constraints: Is a CA'
 					ClientCertificateOptions = ClientCertificateOption.Manual,
-					ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+					ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
 					{
-						return IsAcceptedServerCertificate(cetChain, policyErrors);
+						return IsAcceptedServerCertificate(certChain, policyErrors);
 					}
 				};
 

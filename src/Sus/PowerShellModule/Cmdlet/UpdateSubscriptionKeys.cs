@@ -53,7 +53,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 HttpClientHandler handler = new HttpClientHandler()
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         // If the certificate is a valid, signed certificate, return true.
                         return policyErrors == System.Net.Security.SslPolicyErrors.None;
@@ -134,7 +134,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
             List<TpLicenses> licenses = new List<TpLicenses>();
             // The query is run up to wmiRepetitions times; after a COMException it waits
             // wmiWaiting before the next attempt.
-            for (int currWmiRepeatition = 1; currWmiRepeatition <= CmdletSettings.wmiRepetitions; currWmiRepeatition++)
+            for (int currWmiRepetition = 1; currWmiRepetition <= CmdletSettings.wmiRepetitions; currWmiRepetition++)
             {
                 try
                 {
@@ -151,7 +151,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {
-                    if (currWmiRepeatition >= CmdletSettings.wmiRepetitions)
+                    if (currWmiRepetition >= CmdletSettings.wmiRepetitions)
                     {
                         throw;
                     }
@@ -171,7 +171,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
         {
             List<TpLicenses> licenses = new List<TpLicenses>();
 
-            for (int currWmiRepeatition = 1; currWmiRepeatition <= CmdletSettings.wmiRepetitions; currWmiRepeatition++)
+            for (int currWmiRepetition = 1; currWmiRepetition <= CmdletSettings.wmiRepetitions; currWmiRepetition++)
             {
                 try
                 {
@@ -188,7 +188,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
                 }
                 catch (System.Runtime.InteropServices.COMException)
                 {
-                    if (currWmiRepeatition >= CmdletSettings.wmiRepetitions)
+                    if (currWmiRepetition >= CmdletSettings.wmiRepetitions)
                     {
                         throw;
                     }
