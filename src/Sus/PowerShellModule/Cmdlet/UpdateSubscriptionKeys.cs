@@ -209,11 +209,9 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
         {
             try
             {
-                string className = TypeHelper.GetClassName(subscription);
-
                 // Sets the class name on the shared scope path so the new ManagementClass points
                 // at the subscription class.
-                helper.Scope.Path.ClassName = className;
+                helper.Scope.Path.ClassName = TypeHelper.GetClassName(subscription);
 
                 ManagementClass managementClass = new ManagementClass(helper.Scope.Path);
 
@@ -225,8 +223,8 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet
             }
             catch (Exception)
             {
-                string key = string.Format(Resource.ErrorFailedAddSubscriptionKey, subscription.LicenseKey);
-                WriteWarningToConsole(key);
+                string message = string.Format(Resource.ErrorFailedAddSubscriptionKey, subscription.LicenseKey);
+                WriteWarningToConsole(message);
             }
         }
     }
