@@ -270,8 +270,7 @@ namespace DalroTo.Licensing.PowerShellModule.Cmdlet.Base
 			if (string.IsNullOrEmpty(logLevelAsString))  // no value given
 				return Serilog.Events.LogEventLevel.Information;
 
-			var parsedLogLevel = Enum.TryParse(logLevelAsString, true, out Serilog.Events.LogEventLevel logLevel);
-			if (parsedLogLevel)
+			if (Enum.TryParse(logLevelAsString, true, out Serilog.Events.LogEventLevel logLevel))
 				return logLevel;
 
 			// invalid value given

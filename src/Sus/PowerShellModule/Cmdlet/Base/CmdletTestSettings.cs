@@ -17,8 +17,7 @@ namespace DalroTo.Licensing.Sus.PowerShellModule.Cmdlet.Base
                 // CodeBase is a file URI, so its path is unescaped to turn sequences such as %20
                 // back into characters.
                 UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                string path = Uri.UnescapeDataString(uri.Path);
-                return Path.GetDirectoryName(path);
+                return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
             }
         }
         public string Email { get; set; }
