@@ -37,10 +37,10 @@ namespace ORMi.Helpers
 {
 	public static class TypeHelper
 	{
-		public static string GetClassName(object p) => p.GetType().Name;
+		public static string GetClassName(object instance) => instance.GetType().Name;
 
-		public static ManagementObject GetManagementObject(ManagementClass c, object p) =>
-			new ManagementObject(c.Path, JObject.FromObject(p));
+		public static ManagementObject GetManagementObject(ManagementClass managementClass, object instance) =>
+			new ManagementObject(managementClass.Path, JObject.FromObject(instance));
 	}
 }
 
